@@ -35,6 +35,11 @@ namespace Microsoft.DeepZoomTools
         {
             TileSize = DefaultTileSize;
             maxLevel = DefaultMaxLevel;
+            ConversionImageQuality = 0.95;
+            ConversionTileFormat = ImageFormat.AutoSelect;
+            ConversionTileOverlap = 1;
+            ConversionTileSize = DefaultTileSize;
+            ConversionCopyMetadata = false;
         }
 
         /// <summary>
@@ -53,6 +58,31 @@ namespace Microsoft.DeepZoomTools
                 maxLevel = value;
             }
         }
+
+        /// <summary>
+        /// Gets or sets the quality, from 0 to 1, of the pictures converted to Deep Zoom images.
+        /// </summary>
+        public double ConversionImageQuality { get; set; }
+
+        /// <summary>
+        /// Gets or sets the tile format of the pictures converted to Deep Zoom images.
+        /// </summary>
+        public ImageFormat ConversionTileFormat { get; set; }
+
+        /// <summary>
+        /// Gets or sets the tile overlap of the pictures converted to Deep Zoom images.
+        /// </summary>
+        public int ConversionTileOverlap { get; set; }
+
+        /// <summary>
+        /// Gets or sets the tile size of the pictures converted to Deep Zoom images.
+        /// </summary>
+        public int ConversionTileSize { get; set; }
+
+        /// <summary>
+        /// Gets or sets whether the converted pictures' tiles keep the pictures' metadata.
+        /// </summary>
+        public bool ConversionCopyMetadata { get; set; }
 
         /// <summary>
         /// Gets or sets the tile size for all input and output images. Must be a power of 2 value.
@@ -454,23 +484,16 @@ namespace Microsoft.DeepZoomTools
             new XAttribute("ServerFormat", ServerFormat.ToString()),
                 new XElement(DZTCommon.DeepZoomNamespace + "Items", xmlItems));
 
-            StreamEventArgs see = new StreamEventArgs(destination);
-            see.MimeType = "application/xml";
-            // The collection file is requested with compression when written through OutputNeeded;
-            // the direct file save ignores this flag.
-            see.Compress = true;
-            if (HasOutputNeededHandler())
+            SaveDescription(contents, destination);
+
+            if (ServerFormat == ServerFormats.SmoothStreaming)
             {
-                this.OnOutputNeeded(see);
-                using (StreamWriter sw = new StreamWriter(see.Stream))
-                {
-                    contents.Save(sw, SaveOptions.None);
-                    sw.Flush();
-                }
-            }
-            else
-            {
-                contents.Save(destination, SaveOptions.None);
+                // The package is finished, so a later Create must not reach it.
+                this.InputNeeded -= SmoothStreamingFile.InputNeeded;
+                this.InputCompleted -= SmoothStreamingFile.InputCompleted;
+                this.OutputNeeded -= ssFile.OutputNeeded;
+                this.OutputCompleted -= ssFile.OutputCompleted;
+                this.CreateDirectory -= ssFile.CreateDirectory;
             }
 
             System.GC.Collect(2);
