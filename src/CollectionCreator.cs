@@ -172,6 +172,9 @@ namespace Microsoft.DeepZoomTools
             }
 
             bool directoryCreated = false;
+            // Pictures of the same name from different folders, or with different extensions,
+            // would otherwise be converted into one description and the last would overwrite the rest.
+            HashSet<string> convertedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (Image image in images)
             {
@@ -189,6 +192,10 @@ namespace Microsoft.DeepZoomTools
                         directoryCreated = true;
                     }
                     string path = Path.ChangeExtension(Path.Combine(destPath, Path.GetFileName(image.Path)), ".XML");
+                    for (int copy = 2; !convertedPaths.Add(path); copy++)
+                    {
+                        path = Path.Combine(destPath, Path.GetFileNameWithoutExtension(image.Path) + "_" + copy + ".XML");
+                    }
                     imageCreator.Create(image.Path, path);
 
                     // The image now points at its generated .XML description, so the second pass
