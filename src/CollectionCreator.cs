@@ -263,7 +263,7 @@ namespace Microsoft.DeepZoomTools
 
             int[] dzWidths = new int[images.Count];
             int[] dzHeights = new int[images.Count];
-            int[] dzMaxLevels = new int[images.Count];
+            int[] dzTileSizes = new int[images.Count];
             string[] dziFormats = new string[images.Count];
 
             String dziImageSource;
@@ -386,8 +386,7 @@ namespace Microsoft.DeepZoomTools
                 dzWidths[numTiles] = width;
                 dzHeights[numTiles] = height;
                 dziFormats[numTiles] = dz2Format;
-                // This slot records the item's tile size rather than a level.
-                dzMaxLevels[numTiles] = dz2TileSize;
+                dzTileSizes[numTiles] = dz2TileSize;
                 numTiles++;
             }
 
